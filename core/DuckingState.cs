@@ -1,0 +1,11 @@
+namespace VolumePilot.Core;
+
+public enum DuckingState
+{
+    Monitoring,
+    VoiceDetected,
+    Ducking,
+    Holding,
+    Releasing,
+    Error
+}
