@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using System.Windows.Media;
+using NAudio.CoreAudioApi;
 using VolumePilot.Core;
 using VolumePilot.Core.Services;
 
@@ -87,8 +88,8 @@ public class MainViewModel : ViewModelBase
     private int _holdTime = 1000;
     public int HoldTime { get => _holdTime; set { if (!CanChangeAdvancedTuning(nameof(HoldTime))) return; if (SetProperty(ref _holdTime, value)) MarkProfileModified(); } }
 
-    private object? _selectedMic;
-    public object? SelectedMic 
+    private MMDevice? _selectedMic;
+    public MMDevice? SelectedMic 
     { 
         get => _selectedMic; 
         // Makes commands whose CanExecute depends on the microphone query it again. RelayCommand
@@ -114,7 +115,7 @@ public class MainViewModel : ViewModelBase
         }
     }
 
-    public ObservableCollection<object> AvailableMics { get; } = new();
+    public ObservableCollection<MMDevice> AvailableMics { get; } = new();
     public ObservableCollection<AudioSessionModel> AvailableTargets { get; } = new();
     public ObservableCollection<double> VisualizerData { get; } = new();
     public ObservableCollection<double> TargetVisualizerData { get; } = new();
