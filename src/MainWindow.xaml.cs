@@ -75,7 +75,6 @@ namespace VolumePilot.UI
             DataContext = _viewModel;
 
             InitializeAutoStart();
-            SetLayout("Default");
 
             // --- Start: Update Listener ---
             // Listen for the background update check to finish
@@ -94,6 +93,8 @@ namespace VolumePilot.UI
             _viewModel.ShowAboutCommand = new RelayCommand(_ => BtnAbout_Click(this, new RoutedEventArgs()));
             _viewModel.SaveProfileCommand = new RelayCommand(_ => SaveCurrentProfile());
             _viewModel.ResetProfileCommand = new RelayCommand(_ => ResetCurrentProfile());
+            // The layout binds to the commands when it is placed, so it comes after them.
+            SetLayout("Default");
 
             var profiles = _defaultProfiles.Keys.ToList();
             if (_viewModel.License.CheckFeature("Profiles") && !profiles.Contains("Custom")) profiles.Add("Custom");
@@ -247,7 +248,7 @@ namespace VolumePilot.UI
         {
             // Write failures are swallowed, so settings changes may be lost silently while the app
             // keeps running.
-            try { File.WriteAllText(_settingsPath, JsonSerializer.Serialize(_settings)); }
+            try { Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!); File.WriteAllText(_settingsPath, JsonSerializer.Serialize(_settings)); }
             catch { }
         }
 
@@ -921,6 +922,14 @@ namespace VolumePilot.UI
 
                 // Input boost goes straight to the monitor and has no view-model slider.
                 if (_monitor != null) _monitor.GainMultiplier = profile.InputBoost;
+                // The guard keeps ViewModel_PropertyChanged from passing these on, so the engine gets
+                // them here.
+                if (_engine != null)
+                {
+                    _engine.Threshold = profile.Sensitivity; _engine.DuckingAmount = profile.DuckingAmount;
+                    _engine.AttackTimeMs = profile.AttackTime; _engine.ReleaseTimeMs = profile.ReleaseTime; _engine.HoldTimeMs = profile.HoldTime;
+                    _engine.HysteresisMultiplier = profile.Hysteresis; _engine.SmoothingFactor = profile.Smoothing;
+                }
             }
             finally
             {
