@@ -10,7 +10,7 @@ namespace VolumePilot.Core;
 /// </summary>
 public abstract class CaptureMonitor : IDisposable
 {
-    public const int Bands = 64;
+    private const int Bands = 64;
     private const int FftExponent = 10;
     private const int FftSize = 1 << FftExponent;
 
