@@ -1050,9 +1050,8 @@ namespace VolumePilot.UI
             }
 
             CurrentLayoutName = layout;
-            // Default sets no MinWidth, so a minimum set by another layout stays in place after
-            // switching back.
-            if (layout == "Default") { Width = 1150; MinHeight = 450; Height = 750; _viewModel.CurrentLayout = new VolumePilot.UI.Controls.Layouts.DefaultLayout(); }
+            // Default clears the minimum width that another layout may have set.
+            if (layout == "Default") { MinWidth = 0; Width = 1150; MinHeight = 450; Height = 750; _viewModel.CurrentLayout = new VolumePilot.UI.Controls.Layouts.DefaultLayout(); }
             else if (layout == "Compact") { MinWidth = 280; Width = 320; MinHeight = 400; Height = 505; _viewModel.CurrentLayout = new VolumePilot.UI.Controls.Layouts.CompactLayout(); }
             else if (layout == "Studio") { MinWidth = 1200; Width = 1200; MinHeight = 850; Height = 850; _viewModel.CurrentLayout = new VolumePilot.UI.Controls.Layouts.StudioLayout(); } 
             else if (layout == "Modern") { MinWidth = 1100; Width = 1150; MinHeight = 768; Height = 792; _viewModel.CurrentLayout = new VolumePilot.UI.Controls.Layouts.ModernLayout(); } 

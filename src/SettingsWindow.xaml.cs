@@ -29,9 +29,9 @@ namespace VolumePilot.UI
             {
                 ShowUpdateAvailable(VolumePilot.Core.UpdateManager.LatestUpdate);
             }
-            // The handler is never detached, so the static event keeps this window alive after it
-            // closes.
+            // The handler is detached on close, so the static event does not keep this window alive.
             VolumePilot.Core.UpdateManager.UpdateAvailable += ShowUpdateAvailable;
+            Closed += (_, _) => VolumePilot.Core.UpdateManager.UpdateAvailable -= ShowUpdateAvailable;
 
             try
             {

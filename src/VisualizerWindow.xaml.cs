@@ -38,12 +38,13 @@ namespace VolumePilot.UI
 
         /// <summary>
         /// Both arrays passed in must hold at least 64 values, or Array.Copy throws. The data is
-        /// copied under lock so the timer never reads a half-written frame.
+        /// copied under the locks of both the passed array and this window's buffer, so neither
+        /// the sender's writers nor the timer ever see a half-written frame.
         /// </summary>
         public void PushSpectrumData(double[] inputSpectrum, double[] outputSpectrum)
         {
-            lock (_inputSpectrum) { Array.Copy(inputSpectrum, _inputSpectrum, 64); }
-            lock (_outputSpectrum) { Array.Copy(outputSpectrum, _outputSpectrum, 64); }
+            lock (inputSpectrum) lock (_inputSpectrum) { Array.Copy(inputSpectrum, _inputSpectrum, 64); }
+            lock (outputSpectrum) lock (_outputSpectrum) { Array.Copy(outputSpectrum, _outputSpectrum, 64); }
         }
 
         private void UiTimer_Tick(object? sender, EventArgs e)

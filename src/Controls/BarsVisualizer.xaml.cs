@@ -30,7 +30,8 @@ public partial class BarsVisualizer : UserControl, IVisualizerTheme
         InitializeComponent();
         SetupBrushes();
 
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     private void SetupBrushes()

@@ -33,7 +33,8 @@ public partial class DotsVisualizer : UserControl, IVisualizerTheme
             }
         }
 
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     /// <summary>

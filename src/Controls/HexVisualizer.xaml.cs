@@ -35,7 +35,8 @@ public partial class HexVisualizer : UserControl, IVisualizerTheme
             HexGrid.Children.Add(_cells[i]);
         }
 
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     /// <summary>

@@ -40,7 +40,8 @@ public partial class PulseVisualizer : UserControl, IVisualizerTheme
     {
         InitializeComponent();
         // 订阅全局渲染脉冲
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     private void PulseCanvas_SizeChanged(object sender, SizeChangedEventArgs e)

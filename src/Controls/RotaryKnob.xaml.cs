@@ -158,6 +158,10 @@ public partial class RotaryKnob : UserControl
         Mouse.Capture(null);
     }
 
+    // A capture lost mid-drag, e.g. by switching windows, ends the drag, since the button-up may
+    // never reach the knob.
+    private void Knob_LostMouseCapture(object sender, MouseEventArgs e) => _isDragging = false;
+
     private void Knob_MouseMove(object sender, MouseEventArgs e)
     {
         if (!_isDragging) return;

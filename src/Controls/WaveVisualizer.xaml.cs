@@ -23,7 +23,8 @@ public partial class WaveVisualizer : UserControl, IVisualizerTheme
     {
         InitializeComponent();
         SetupVisuals();
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
+        Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     private void SetupVisuals()
