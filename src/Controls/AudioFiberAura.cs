@@ -189,10 +189,10 @@ public class AudioFiberAura : FrameworkElement
             double noise = Math.Sin(_time + i * 0.1) * 0.4;
 
             double r0 = baseRadius;
-            double fiberInactive = active ? 15 : 5;
+            double baseFiberLength = active ? 15 : 5;
             // Example: active with level 0.5 gives 80 + 15 + 10 = 105px, plus up to ±3px of wave.
             // r1 and r2 are the Bézier control radii at one third and two thirds.
-            double r3 = baseRadius + fiberInactive + (dataValue * (active ? 20 : 5)) + waveOffset;
+            double r3 = baseRadius + baseFiberLength + (dataValue * (active ? 20 : 5)) + waveOffset;
             double r1 = r0 + (r3 - r0) * 0.33;
             double r2 = r0 + (r3 - r0) * 0.66;
 

@@ -59,12 +59,12 @@ public partial class PulseVisualizer : UserControl, IVisualizerTheme
         if (levels == null || levels.Length == 0) return;
 
         // 计算前若干频段的平均电平
-        double maxVal = 0;
+        double sum = 0;
         // Averages at most the first 10 bands; with fewer bands it divides by the count actually
         // read, so a 4-band array averages 4.
         int checkRange = Math.Min(10, levels.Length);
-        for (int i = 0; i < checkRange; i++) maxVal += levels[i];
-        double avg = maxVal / checkRange;
+        for (int i = 0; i < checkRange; i++) sum += levels[i];
+        double avg = sum / checkRange;
 
         // 触发脉冲条件： 
         // 1. 有较强的音频高峰信号 (超出阈值)
@@ -171,9 +171,9 @@ public partial class PulseVisualizer : UserControl, IVisualizerTheme
             // 颜色微调：随着扩散越远，颜色逐渐由青蓝偏向洋红
             var sb = (SolidColorBrush)ring.Shape.Stroke;
             double dist = Math.Min(1.0, ring.Radius / ring.MaxRadius);
-            byte col229 = (byte)Math.Max(0, 229.0 - dist * 229.0);
-            byte colFF = (byte)Math.Min(255, dist * 255.0);
-            sb.Color = Color.FromArgb(255, colFF, col229, 255);
+            byte green = (byte)Math.Max(0, 229.0 - dist * 229.0);
+            byte red = (byte)Math.Min(255, dist * 255.0);
+            sb.Color = Color.FromArgb(255, red, green, 255);
         }
     }
 }

@@ -31,26 +31,26 @@ public partial class RhythmicAuroraOverlay : UserControl
             double val = (double)e.NewValue;
 
             // Center Burst
-            double s1 = 1.0 + (val * 1.5);
-            control.CenterScale.ScaleX = s1;
-            control.CenterScale.ScaleY = s1;
+            double burstScale = 1.0 + (val * 1.5);
+            control.CenterScale.ScaleX = burstScale;
+            control.CenterScale.ScaleY = burstScale;
             // At level 0.5 the burst scales to 1.75 with opacity 0.4. At level 0 it is hidden at
             // scale 1.
             control.CenterBurst.Opacity = val * 0.8;
 
             // Left Aurora ( cooler)
-            double s2 = 1.0 + (val * 1.2);
-            control.LeftScale.ScaleX = s2;
+            double leftScaleX = 1.0 + (val * 1.2);
+            control.LeftScale.ScaleX = leftScaleX;
             // The left glow grows wider than tall: at level 1 it is 2.2 by 1.5.
             control.LeftScale.ScaleY = 1.0 + (val * 0.5);
             control.LeftAurora.Opacity = val * 0.6;
 
             // Right Aurora ( warmer/strongest)
-            double s3 = 1.0 + (val * 0.8);
-            control.RightScale.ScaleX = s3;
+            double rightScaleX = 1.0 + (val * 0.8);
+            control.RightScale.ScaleX = rightScaleX;
             // The right glow is always 1.2 times taller than wide, so at level 1 it is 1.8 by
             // 2.16.
-            control.RightScale.ScaleY = s3 * 1.2;
+            control.RightScale.ScaleY = rightScaleX * 1.2;
             control.RightAurora.Opacity = val * 0.7;
         }
     }
