@@ -14,6 +14,7 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
     private const int RayCount = 64;
     private const int SparkCount = 16;
     private const int OrbitDotCount = 12;
+    private const int SparkPointCount = 12;
     private const int MaxParticles = 180;
 
     private const double CenterX = 400.0;
@@ -342,7 +343,7 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
             return;
         }
 
-        double individualAngularSpeed = now * 0.45 + Math.Sin(_bassSmooth * Math.PI) * 0.4;
+        double sparkSpin = now * 0.45 + Math.Sin(_bassSmooth * Math.PI) * 0.4;
 
         for (int i = 0; i < SparkCount; i++)
         {
@@ -353,7 +354,7 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
 
             double angle =
                 i / (double)SparkCount * Math.PI * 2.0 +
-                individualAngularSpeed +
+                sparkSpin +
                 Math.Sin(now * 0.3 + _sparkPhase[i]) * 0.15;
 
             double spinRadius = SparkRadius + _bassSmooth * 35.0;
@@ -362,28 +363,27 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
             double spread = 0.15 + value * 0.5 + _midSmooth * 0.2;
 
             // New collections are assigned every frame instead of editing existing points.
-            var points = new PointCollection();
-            var reverse = new PointCollection();
+            var glowPoints = new PointCollection();
+            var linePoints = new PointCollection();
 
-            // OrbitDotCount serves only as the number of points per spark arc here: 12 points at t
-            // = 0, 1/11, ..., 1.
-            for (int j = 0; j < OrbitDotCount; j++)
+            // Each spark arc has 12 points, at t = 0, 1/11, ..., 1.
+            for (int j = 0; j < SparkPointCount; j++)
             {
                 // t runs from 0 to 1 inclusive, so the final point lies exactly at angle − spread.
-                double t = j / (OrbitDotCount - 1.0);
+                double t = j / (SparkPointCount - 1.0);
                 double segmentAngle = angle - t * spread;
                 double x = CenterX + Math.Cos(segmentAngle) * spinRadius;
                 double y = CenterY + Math.Sin(segmentAngle) * spinRadius;
 
                 Point p = new(x, y);
-                points.Add(p);
-                reverse.Add(p);
+                glowPoints.Add(p);
+                linePoints.Add(p);
             }
 
             Polyline glow = _sparkGlow[i];
             Polyline line = _sparks[i];
-            glow.Points = points;
-            line.Points = reverse;
+            glow.Points = glowPoints;
+            line.Points = linePoints;
 
             double visibility = Math.Max(value, 0.20 + _highSmooth * 0.30);
             glow.Opacity = Clamp(0.10 + visibility * 0.40, 0.10, 0.60);
@@ -396,13 +396,13 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
     private void UpdateOrbitDots(double now)
     {
         // The negative speed makes the orbit dots turn the opposite way to the rays and sparks.
-        double angularSpeed = -now * 1.15;
+        double orbitSpin = -now * 1.15;
         double scale = Math.Max(_highSmooth, 0.1);
 
         for (int i = 0; i < OrbitDotCount; i++)
         {
             Ellipse dot = _orbitDots[i];
-            double angle = i / (double)OrbitDotCount * Math.PI * 2.0 + angularSpeed;
+            double angle = i / (double)OrbitDotCount * Math.PI * 2.0 + orbitSpin;
             double phase = 0.5 + 0.5 * Math.Sin(now * 5.0 + i * 1.4);
 
             double radius = OrbitDotRadius + _bassSmooth * 24.0 + phase * 8.0;
@@ -472,7 +472,7 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
         // Bass controls launch strength; mids and highs add to it.
         double bassPower = Clamp(_bassSmooth * 0.9 + _midSmooth * 0.45 + _highSmooth * 0.55, 0.18, 1.65);
 
-        double upward = bassBurst
+        double launchSpeed = bassBurst
             ? 360 + bassPower * 430 + _rand.NextDouble() * 220
             : 180 + bassPower * 300 + _rand.NextDouble() * 170;
 
@@ -518,8 +518,8 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
             Y = y,
             PrevX = x,
             PrevY = y,
-            VelX = Math.Cos(angle) * upward,
-            VelY = Math.Sin(angle) * upward,
+            VelX = Math.Cos(angle) * launchSpeed,
+            VelY = Math.Sin(angle) * launchSpeed,
             Life = 1.0,
 
             // Bass bursts live longer.
@@ -561,9 +561,9 @@ public partial class ParticleVisualizer : UserControl, IVisualizerTheme
 
             // The swirl grows with the gap between mids and highs and reverses direction when
             // highs exceed mids.
-            double treble = (_midSmooth - _highSmooth) * 80.0 * dt;
-            p.VelX += -Math.Sin(p.Y * 0.012 + now) * treble;
-            p.VelY += Math.Cos(p.X * 0.012 + now) * treble;
+            double swirl = (_midSmooth - _highSmooth) * 80.0 * dt;
+            p.VelX += -Math.Sin(p.Y * 0.012 + now) * swirl;
+            p.VelY += Math.Cos(p.X * 0.012 + now) * swirl;
 
             p.X += p.VelX * dt;
             p.Y += p.VelY * dt;
