@@ -59,7 +59,7 @@ public partial class CircularSpectrumVisualizer : UserControl, IVisualizerTheme
 
             // Adding 90° puts bin 0 straight below the centre, because WPF's y axis points down.
             // Bins then run clockwise.
-            double angleDeg = (i * 360.0 / 64.0) + 90;
+            double angleDeg = (i * 360.0 / Bins) + 90;
             double angleRad = angleDeg * (Math.PI / 180.0);
 
             double cos = Math.Cos(angleRad);

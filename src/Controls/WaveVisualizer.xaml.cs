@@ -134,14 +134,13 @@ public partial class WaveVisualizer : UserControl, IVisualizerTheme
         var upSegment = new PolyLineSegment { Points = pointsUp };
         _pathFigure.Segments.Add(upSegment);
 
-        // Index 127 is PointsCount - 1; the unstroked jump joins the right end of the upper edge
-        // to the lower edge.
-        _pathFigure.Segments.Add(new LineSegment(pointsDown[127], false));
+        // The unstroked jump joins the right end of the upper edge to the lower edge.
+        _pathFigure.Segments.Add(new LineSegment(pointsDown[PointsCount - 1], false));
 
         var downPoints = new PointCollection();
         // The lower edge is added right to left so the closed figure traces its outline without
         // crossing itself.
-        for (int i = 127; i >= 0; i--) downPoints.Add(pointsDown[i]);
+        for (int i = PointsCount - 1; i >= 0; i--) downPoints.Add(pointsDown[i]);
         var downSegment = new PolyLineSegment { Points = downPoints };
         _pathFigure.Segments.Add(downSegment);
     }
