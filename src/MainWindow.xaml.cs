@@ -55,7 +55,7 @@ namespace VolumePilot.UI
         private bool _isActuallyClosing;
         private bool _hasShownTrayHint;
         
-        // GUARD FIELD: Prevents SelectionChanged events firing during a programmatic profile load
+        // Prevents SelectionChanged events firing during a programmatic profile load
         private bool _isLoadingProfile;
 
         private System.Collections.Generic.Dictionary<string, ProfileModel> _defaultProfiles = new()
@@ -76,7 +76,6 @@ namespace VolumePilot.UI
 
             InitializeAutoStart();
 
-            // --- Start: Update Listener ---
             // Listen for the background update check to finish
             VolumePilot.Core.UpdateManager.UpdateAvailable += (info) =>
             {
@@ -85,7 +84,6 @@ namespace VolumePilot.UI
             };
             // Start the silent check
             VolumePilot.Core.UpdateManager.CheckForUpdatesAsync("0.3.0");
-            // --- End: Update Listener ---
 
             _viewModel.ToggleCommand = new RelayCommand(_ => BtnToggle_Click());
             _viewModel.RefreshCommand = new RelayCommand(_ => BtnRefresh_Click());
@@ -762,7 +760,7 @@ namespace VolumePilot.UI
                 var oldTargetName = _viewModel.SelectedTarget?.Name;
                 // Mic and target are remembered by name, because the refreshed lists hold new
                 // objects.
-                string oldMicName = _viewModel.SelectedMic?.FriendlyName as string;
+                string oldMicName = _viewModel.SelectedMic?.FriendlyName;
 
                 var mics = _volumeController?.GetCaptureDevices();
                 var sessions = _volumeController?.GetActiveSessions();
